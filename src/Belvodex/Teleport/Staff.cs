@@ -77,9 +77,9 @@ namespace Belvodex.Teleport
                 // destroy the prefab itself.
                 UnityEngine.Object.DestroyImmediate(renderer.gameObject == go ? (UnityEngine.Object)renderer : renderer.gameObject);
             }
-            foreach (Collider collider in go.GetComponentsInChildren<Collider>(true))
+            foreach (Collider old in go.GetComponentsInChildren<Collider>(true))
             {
-                UnityEngine.Object.DestroyImmediate(collider);
+                UnityEngine.Object.DestroyImmediate(old);
             }
 
             // ToList takes a snapshot of the children, so destroying them doesn't alter the
