@@ -340,7 +340,7 @@ namespace UnityEngine
         /// <summary>Destroys every object, as a scene unload does.</summary>
         public static void Clear()
         {
-            foreach (GameObject root in Roots) Object.DestroyImmediate(root);
+            foreach (GameObject root in objects.Where(o => o.transform.parent == null).ToList()) Object.DestroyImmediate(root);
             behaviours.Clear();
         }
 
