@@ -33,6 +33,7 @@ public class StaffTests
     {
         Player player = Play.Start();
         ItemDrop.ItemData staff = Play.Give(player);
+        Minimap.instance.AddPin(new Vector3(5f, 0f, 5f), Minimap.PinType.Icon0, "Home", true, false);
         Play.Attack();
         Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
         Assert.Equal(new[] { "Meadows", "Black Forest", "Swamp" }, Play.DrawnPins);
@@ -41,6 +42,7 @@ public class StaffTests
         Assert.Contains("began, 10 s", Play.Click(12f, 8f));
         Assert.False(Pick.IsOpen);
         Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
+        Assert.Equal("Home", Assert.Single(Minimap.instance.m_pins).m_name);
 
         Play.Step(5f);
         Assert.InRange(player.GetHealth(), 70f, 80f);
