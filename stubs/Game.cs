@@ -140,7 +140,6 @@ public class ZNetView : MonoBehaviour
 
     public string GetPrefabName() => name.Replace("(Clone)", "");
     public ZDO GetZDO() => zdo;
-    public bool IsOwner() => zdo != null && zdo.GetOwner() == ZDOMan.GetSessionID();
     public void ClaimOwnership() => zdo?.SetOwner(ZDOMan.GetSessionID());
 }
 
@@ -226,7 +225,6 @@ public class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(string name) => itemByHash.TryGetValue(name.GetStableHashCode(), out GameObject item) && item != null ? item : null;
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class StatusEffect : ScriptableObject { }
@@ -533,7 +531,6 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
 
     public void SetGlobalKey(string name, string value = "") => keys[name.ToLowerInvariant()] = value;
-    public void RemoveGlobalKey(string name) => keys.Remove(name.ToLowerInvariant());
     public bool GetGlobalKey(GlobalKeys key) => keys.ContainsKey(key.ToString().ToLowerInvariant());
 
     public bool GetGlobalKey(GlobalKeys key, out float value)

@@ -237,14 +237,10 @@ namespace UnityEngine
 
         public Transform parent { get => up; set => SetParent(value, true); }
         public Transform root => up == null ? this : up.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 position
         {
@@ -329,12 +325,6 @@ namespace UnityEngine
             foreach (string message in new[] { "Update", "LateUpdate" })
                 foreach (MonoBehaviour b in live.Where(b => b.started))
                     if (Running(b)) Send(b, message);
-        }
-
-        /// <summary>Steps frames of the given length until the seconds have passed.</summary>
-        public static void Run(float seconds, float frame = 0.05f)
-        {
-            for (float passed = 0f; passed < seconds - 1e-4f; passed += frame) Step(frame);
         }
 
         /// <summary>Destroys every object, as a scene unload does.</summary>

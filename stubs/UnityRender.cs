@@ -96,7 +96,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         internal bool Decode(byte[] data)
@@ -159,8 +158,6 @@ namespace UnityEngine
             if (triangles.Any(i => i < 0 || i >= vertices.Length)) throw new ArgumentException("a triangle points past the vertices of " + name);
             submeshes[submesh] = (int[])triangles.Clone();
         }
-
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
 
         public void RecalculateBounds()
         {
