@@ -75,9 +75,7 @@ public class ZDO
     public int GetPrefab() => prefab;
     public Vector3 GetPosition() => position;
     public Quaternion GetRotation() => rotation;
-    public void SetPosition(Vector3 at) => position = at;
     public void SetRotation(Quaternion turn) => rotation = turn;
-    public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public void Set(int hash, long value) => values[hash] = value;
     public void Set(int hash, float value) => values[hash] = value;

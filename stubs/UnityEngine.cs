@@ -57,8 +57,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object o) { }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Clone(original, null, true, t => { t.position = position; t.rotation = rotation; });
 
