@@ -169,6 +169,11 @@ public class StaffTests
         GameObject totem = Play.Root(Totem.PrefabName + "(Clone)");
         Minimap.PinData pin = Minimap.instance.m_pins.Single(p => p.m_name == Totem.Name);
         Assert.Equal((World.Spawn, "passage_totem"), (pin.m_pos, pin.m_icon.name));
+        Player.m_localPlayer = null;
+        Play.Step(0.1f);
+        Player.m_localPlayer = player;
+        Play.Step(0.1f);
+        Assert.Single(Minimap.instance.m_pins, p => p.m_name == Totem.Name);
         Assert.Equal("Passage Totem\nYour way back, cast the Staff of Passage to return", totem.GetComponent<Hoverable>().GetHoverText());
         TMPro.TMP_Text plate = totem.GetComponentInChildren<TMPro.TMP_Text>();
         Assert.Equal("Ragna", plate.text);

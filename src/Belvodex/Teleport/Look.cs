@@ -693,8 +693,9 @@ namespace Belvodex.Teleport
                     sound.AddComponent<SoundFader>().Begin(voices);
                 }
                 // Destroying root also removes the star, columns, core, sparks, light and any
-                // sound still attached; the cloned materials are destroyed separately, while the
-                // shared textures and mesh stay.
+                // sound still attached; the cloned materials, the sparks' one too, are destroyed
+                // separately, while the shared textures and mesh stay.
+                UnityEngine.Object.Destroy(sparks.GetComponent<ParticleSystemRenderer>().sharedMaterial);
                 UnityEngine.Object.Destroy(root);
                 UnityEngine.Object.Destroy(starMaterial);
                 UnityEngine.Object.Destroy(columnMaterial);

@@ -258,10 +258,10 @@ public static class Totem {
 
     /// <summary>Keeps the totem's pin on the map and, once its player is back, takes it down.</summary>
     public static void Tick() {
-        // With no local player the pin is only forgotten, not removed from the map.
+        // With no local player the pin is taken off the map; a later tick with one adds it back.
         Player player = Player.m_localPlayer;
         if (player == null) {
-            pin = null;
+            DropPin();
             return;
         }
 
