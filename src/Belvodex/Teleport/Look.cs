@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -129,14 +128,14 @@ namespace Belvodex.Teleport
                 .Where(m => m != null && m.shader != null);
             // The shader name check ignores case, so "Additive" and "additive" both match; the
             // query is lazy and runs again for the fallback.
-            Material source2 = materials.FirstOrDefault(m => m.shader.name.ToLowerInvariant().Contains("add"))
+            Material borrowed = materials.FirstOrDefault(m => m.shader.name.ToLowerInvariant().Contains("add"))
                 ?? materials.FirstOrDefault(m => m.shader.name.ToLowerInvariant().Contains("particle"));
-            if (source2 != null)
+            if (borrowed != null)
             {
                 // The borrowed material is never altered itself, because Copy clones it before any
                 // texture or tint is set.
-                particles = source2;
-                TeleportPlugin.Log.LogInfo("teleport spells: the cast draws with " + source2.name + ", shader " + source2.shader.name);
+                particles = borrowed;
+                TeleportPlugin.Log.LogInfo("teleport spells: the cast draws with " + borrowed.name + ", shader " + borrowed.shader.name);
             }
             else if (Shader.Find("Sprites/Default") is Shader plain)
             {
@@ -394,11 +393,11 @@ namespace Belvodex.Teleport
             // Segments are in a -1..1 square: two squares with corners at radius 0.88, the second
             // turned 45°, and 24 ticks from 0.9 to 0.97 spaced 15° apart and offset by 7.5°.
             List<(Vector2 from, Vector2 to)> segments = new List<(Vector2, Vector2)>();
-            for (int swap = 0; swap < 2; swap++)
+            for (int square = 0; square < 2; square++)
             {
-                for (int point = 0; point < 4; point++)
+                for (int corner = 0; corner < 4; corner++)
                 {
-                    segments.Add((Polar(0.88f, swap * 45f + point * 90f), Polar(0.88f, swap * 45f + (point + 1) * 90f)));
+                    segments.Add((Polar(0.88f, square * 45f + corner * 90f), Polar(0.88f, square * 45f + (corner + 1) * 90f)));
                 }
             }
             for (int spoke = 0; spoke < 24; spoke++)
@@ -445,15 +444,15 @@ namespace Belvodex.Teleport
             Color[] pixels = new Color[16 * 128];
             for (int y = 0; y < 128; y++)
             {
-                // isUp runs from 0 at the bottom row to 1 at the top row.
-                float isUp = (y + 0.5f) / 128f;
+                // height runs from 0 at the bottom row to 1 at the top row.
+                float height = (y + 0.5f) / 128f;
                 for (int x = 0; x < 16; x++)
                 {
                     float across = Mathf.Abs((x + 0.5f) / 16f * 2f - 1f);
                     // The value ramps in over the lowest twelfth of the height, then falls off as
-                    // (1 - isUp)^1.5, and narrows with across squared. Halfway up at the centre it
+                    // (1 - height)^1.5, and narrows with across squared. Halfway up at the centre it
                     // is about 0.5^1.5 ≈ 0.35, and near the top it is close to 0.
-                    float value = Mathf.Pow(1f - isUp, 1.5f) * Mathf.Clamp01(isUp * 12f) * (1f - across * across);
+                    float value = Mathf.Pow(1f - height, 1.5f) * Mathf.Clamp01(height * 12f) * (1f - across * across);
                     pixels[y * 16 + x] = new Color(value, value, value, value);
                 }
             }
@@ -560,7 +559,7 @@ namespace Belvodex.Teleport
                 phases = new float[Columns];
                 for (int i = 0; i < Columns; i++)
                 {
-                    float angle = i * Mathf.PI * 2f / 12f;
+                    float angle = i * Mathf.PI * 2f / Columns;
                     Transform column = Cross(root.transform, columnMaterial, "column");
                     column.localPosition = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ColumnRing;
                     columns[i] = column;
@@ -580,24 +579,24 @@ namespace Belvodex.Teleport
 
                 // Two voices take turns with the same clip, so one can ring out while the
                 // next one starts.
-                AudioClip gingle = Clip();
+                AudioClip clip = Clip();
                 // Without a clip, no sound object or voices are made, and Show skips its sound
                 // part.
-                if (gingle != null)
+                if (clip != null)
                 {
                     sound = new GameObject("sound");
                     sound.transform.SetParent(root.transform, false);
                     sound.transform.localPosition = Vector3.up * 1.2f;
-                    voices = new[] { Voice(sound, gingle), Voice(sound, gingle) };
+                    voices = new[] { Voice(sound, clip), Voice(sound, clip) };
                     // Starting at the current time makes the first Show play a voice at once.
                     nextSound = Time.time;
                 }
             }
 
-            static AudioSource Voice(GameObject holder, AudioClip gingle)
+            static AudioSource Voice(GameObject holder, AudioClip clip)
             {
                 AudioSource source = holder.AddComponent<AudioSource>();
-                source.clip = gingle;
+                source.clip = clip;
                 source.playOnAwake = false;
                 // Fully 3D: full volume out to 4 units, falling linearly to silence at SoundReach.
                 source.spatialBlend = 1f;
@@ -631,7 +630,7 @@ namespace Belvodex.Teleport
                     // wobble runs from 0.2 to 1, so a column's height factor stays between 0.76
                     // and 1, giving 2.43 to 3.2 units at full rise. The 0.01 floor keeps the scale
                     // above zero at the start.
-                    columns[i].localScale = new Vector3(0.05f, Mathf.Max(0.01f, ColumnHeight * rise * (0.7f + SoundFade * wobble)), 0.05f);
+                    columns[i].localScale = new Vector3(0.05f, Mathf.Max(0.01f, ColumnHeight * rise * (0.7f + 0.3f * wobble)), 0.05f);
                 }
                 Tint(columnMaterial, ColumnColor * (0.8f * fade));
 
