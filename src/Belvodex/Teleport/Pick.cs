@@ -230,7 +230,7 @@ namespace Belvodex.Teleport
                 group = part.gameObject.AddComponent<CanvasGroup>();
             }
 
-            faded.Add((group!, owned, group.alpha));
+            faded.Add((group, owned, group.alpha));
             group.alpha = 0f;
         }
 

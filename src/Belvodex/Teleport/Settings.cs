@@ -139,7 +139,7 @@ namespace Belvodex.Teleport
                 CultureInfo c = CultureInfo.InvariantCulture;
                 // Any count other than seven, or any number that fails to parse, rejects the whole
                 // text. The recipe text itself is not checked here.
-                if (part.Length != 7 || !int.TryParse(part[1], NumberStyles.Integer, c, out int level) || !float.TryParse(part[2], NumberStyles.Float, c, out float seconds) || !float.TryParse(part[3], NumberStyles.Float, c, out float health) || !float.TryParse(part[4], NumberStyles.Float, c, out float stamina) || !float.TryParse(part[5], NumberStyles.Float, c, out float strength) || !float.TryParse(part[6], NumberStyles.Float, c, out float spent))
+                if (part.Length != 7 || !int.TryParse(part[1], NumberStyles.Integer, c, out int level) || !float.TryParse(part[2], NumberStyles.Float, c, out float seconds) || !float.TryParse(part[3], NumberStyles.Float, c, out float health) || !float.TryParse(part[4], NumberStyles.Float, c, out float stamina) || !float.TryParse(part[5], NumberStyles.Float, c, out float maxDurability) || !float.TryParse(part[6], NumberStyles.Float, c, out float perCast))
                 {
                     return null;
                 }
@@ -153,8 +153,8 @@ namespace Belvodex.Teleport
                         CastSeconds = seconds,
                         HealthCost = health,
                         StaminaCost = stamina,
-                        Durability = strength,
-                        DurabilityPerCast = spent,
+                        Durability = maxDurability,
+                        DurabilityPerCast = perCast,
                     }.Clamped();
             }
 

@@ -75,7 +75,7 @@ namespace Belvodex.Teleport
                 }
                 // A renderer on the root loses only its component, because destroying go would
                 // destroy the prefab itself.
-                UnityEngine.Object.DestroyImmediate(renderer.gameObject == go ? (UnityEngine.Object)renderer : renderer.gameObject);
+                UnityEngine.Object.DestroyImmediate(renderer.gameObject == go ? renderer : renderer.gameObject);
             }
             foreach (Collider old in go.GetComponentsInChildren<Collider>(true))
             {

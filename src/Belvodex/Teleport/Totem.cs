@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Belvodex.Teleport;
@@ -39,7 +38,7 @@ public static class Totem {
     private static readonly int OwnerNameKey = "bf_passage_owner_name".GetStableHashCode();
 
     /// <summary>The built totem, which placing clones.</summary>
-    public static UnityEngine.GameObject Prefab { get; private set; }
+    public static GameObject Prefab { get; private set; }
 
     /// <summary>Stand ahead, so the caster is not dumped into the geometry.</summary>
     private const float LandAhead = 1.2f;

@@ -4,7 +4,7 @@
  */
 namespace System.Runtime.CompilerServices {
     [global::System.AttributeUsage(global::System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-    internal sealed class RefSafetyRulesAttribute(int a) : global::System.Attribute {
-        public readonly int Version = a;
+    internal sealed class RefSafetyRulesAttribute(int version) : global::System.Attribute {
+        public readonly int Version = version;
     }
 }
