@@ -8,7 +8,7 @@ using Xunit;
 public class LoadTests
 {
     [Fact]
-    public void J1_loading_writes_the_settings_at_their_defaults_and_logs_ready()
+    public void Loading_writes_the_settings_at_their_defaults_and_logs_ready()
     {
         Assert.Matches(@"\[Info   :Teleport Spells\] teleport spells ready, version 0\.1\.0-[0-9a-f]{8}\r?\n", Play.LoadLog);
         Play.Start();
@@ -21,7 +21,7 @@ public class LoadTests
     }
 
     [Fact]
-    public void J2_edited_values_are_in_force_bounded_and_bad_packed_settings_are_refused()
+    public void Edited_values_are_in_force_bounded_and_bad_packed_settings_are_refused()
     {
         Play.Start(settings: "[Cast]\nSeconds = 120\nHealthPercent = -5\n[Staff]\nGaldrTableLevel = 3\nDurability = abc\n");
         Settings.Values now = Settings.Current;
@@ -38,7 +38,7 @@ public class LoadTests
     }
 
     [Fact]
-    public void J12_the_mods_files_by_path_then_by_bare_name_and_sorted_listings()
+    public void The_mods_files_by_path_then_by_bare_name_and_sorted_listings()
     {
         Play.Start();
         var host = TeleportPlugin.Host;

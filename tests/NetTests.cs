@@ -52,7 +52,7 @@ public class NetTests(DedicatedServer server) : IClassFixture<DedicatedServer>
     }
 
     [Fact]
-    public void J10_a_client_casts_with_the_servers_settings_to_the_servers_portals()
+    public void A_client_casts_with_the_servers_settings_to_the_servers_portals()
     {
         Player player = Play.Start(World.Mode.Client);
         Assert.Empty(ZDOMan.instance.GetPortalList());

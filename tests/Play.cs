@@ -50,7 +50,6 @@ public static class Play
     /// <summary>What a hot-reload caller does: Unload, unpatch, Load again.</summary>
     public static void Reload(string settings = null)
     {
-        _ = LoadLog;
         new TeleportModule().Unload();
         TeleportPlugin.Host.Harmony.UnpatchAll(TeleportSpellsPlugin.Id);
         if (settings != null) File.WriteAllText(Config, settings);

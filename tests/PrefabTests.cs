@@ -9,7 +9,7 @@ using Xunit;
 public class PrefabTests
 {
     [Fact]
-    public void J3_the_staff_and_totem_prefabs_are_built_when_the_prefab_list_wakes()
+    public void The_staff_and_totem_prefabs_are_built_when_the_prefab_list_wakes()
     {
         Play.Start();
         ZNetScene scene = ZNetScene.instance;

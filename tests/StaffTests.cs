@@ -7,7 +7,7 @@ using Xunit;
 public class StaffTests
 {
     [Fact]
-    public void J4_the_staff_is_crafted_at_the_Galdr_table_for_the_recipe_setting_and_carried_staves_follow()
+    public void The_staff_is_crafted_at_the_Galdr_table_for_the_recipe_setting_and_carried_staves_follow()
     {
         Player player = Play.Start();
         ObjectDB db = ObjectDB.instance;
@@ -29,7 +29,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J5_a_cast_picks_an_explored_connected_portal_on_the_map_and_lands_there()
+    public void A_cast_picks_an_explored_connected_portal_on_the_map_and_lands_there()
     {
         Player player = Play.Start();
         ItemDrop.ItemData staff = Play.Give(player);
@@ -56,7 +56,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J5_the_pad_picks_at_the_maps_centre_and_closing_the_map_ends_the_pick()
+    public void The_pad_picks_at_the_maps_centre_and_closing_the_map_ends_the_pick()
     {
         Player player = Play.Start();
         Play.Give(player);
@@ -76,7 +76,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J6_the_next_cast_goes_back_to_the_totem_which_is_then_taken_down()
+    public void The_next_cast_goes_back_to_the_totem_which_is_then_taken_down()
     {
         Player player = Play.Start();
         Play.CastToMeadows(player);
@@ -102,7 +102,7 @@ public class StaffTests
     [InlineData("load", "$msg_noteleport")]
     [InlineData("busy", "")]
     [InlineData("attack2", "")]
-    public void J7_casts_are_refused_by_the_staff_the_world_and_the_player(string why, string message)
+    public void Casts_are_refused_by_the_staff_the_world_and_the_player(string why, string message)
     {
         Player player = Play.Start();
         ItemDrop.ItemData staff = Play.Give(player);
@@ -125,7 +125,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J7_a_boss_portal_key_alone_lets_the_cast_start()
+    public void A_boss_portal_key_alone_lets_the_cast_start()
     {
         Play.Give(Play.Start());
         ZoneSystem.instance.SetGlobalKey("NoBossPortals");
@@ -139,7 +139,7 @@ public class StaffTests
     [InlineData("hit", "The cast broke, you took damage")]
     [InlineData("unequip", "The cast broke, the staff left the hands")]
     [InlineData("NoPortals", "ended with no teleport")]
-    public void J7_moving_damage_or_unequipping_break_the_cast_and_world_rules_stop_the_arrival(string what, string message)
+    public void Moving_damage_or_unequipping_break_the_cast_and_world_rules_stop_the_arrival(string what, string message)
     {
         Player player = Play.Start();
         ItemDrop.ItemData staff = Play.CastToMeadows(player);
@@ -161,7 +161,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J8_the_totem_has_its_pin_hover_and_name_plate()
+    public void The_totem_has_its_pin_hover_and_name_plate()
     {
         Player player = Play.Start();
         Play.CastToMeadows(player);
@@ -186,7 +186,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J9_the_cast_effect_grows_with_its_light_and_sound_and_flashes_on_arrival()
+    public void The_cast_effect_grows_with_its_light_and_sound_and_flashes_on_arrival()
     {
         Player player = Play.Start();
         Play.CastToMeadows(player);
@@ -208,7 +208,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J9_a_dedicated_server_draws_no_cast()
+    public void A_dedicated_server_draws_no_cast()
     {
         Play.Start(World.Mode.Server);
         var caster = new GameObject("Player");
@@ -219,7 +219,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void J11_a_reload_stops_the_cast_and_brings_every_part_back()
+    public void A_reload_stops_the_cast_and_brings_every_part_back()
     {
         Player player = Play.Start();
         Play.CastToMeadows(player);
