@@ -236,14 +236,14 @@ namespace Belvodex.Teleport
                 // The exit distance comes from the TeleportWorld on the portal's prefab. When the
                 // prefab or that component is missing, 1 is used.
                 GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
-                TeleportWorld instance = prefab != null ? prefab.GetComponent<TeleportWorld>() : null;
+                TeleportWorld teleport = prefab != null ? prefab.GetComponent<TeleportWorld>() : null;
                 spots.Add(new Pick.Spot
                 {
                     Id = zdo.m_uid,
                     Position = zdo.GetPosition(),
                     Rotation = zdo.GetRotation(),
                     Name = zdo.GetString(ZDOVars.s_tag, string.Empty),
-                    Exit = instance != null ? instance.m_exitDistance : 1f,
+                    Exit = teleport != null ? teleport.m_exitDistance : 1f,
                 });
             }
 
